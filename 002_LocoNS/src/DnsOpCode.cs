@@ -1,0 +1,8 @@
+namespace LocoNS;
+
+internal enum DnsOpCode
+{
+    Query,
+    InverseQuery,
+    Status,
+}

@@ -1,0 +1,9 @@
+namespace LocoNS;
+
+internal enum DnsResourceClass
+{
+    IN = 1,
+    CS,
+    CH,
+    HS
+}

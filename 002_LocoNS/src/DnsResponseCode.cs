@@ -1,0 +1,10 @@
+namespace LocoNS;
+
+internal enum DnsResponseCode
+{
+    NoError,
+    FormatError,
+    ServerFailure,
+    NameError,
+    Refused = 5,
+}

@@ -1,0 +1,7 @@
+using System.Net.Sockets;
+namespace LocoNS;
+
+partial class MDnsClient
+{
+    private readonly Socket Socket;
+}

@@ -1,0 +1,5 @@
+namespace LocoNS;
+
+partial class MDnsClient
+{
+}
