@@ -137,15 +137,17 @@ namespace LocoNS
             rootCommand.Add(useInoperableInterfaces);
             rootCommand.Add(useUnsupportedInterfaces);
 
+            bool? noLearnValue = rootCommand.Parse(args).GetValueForOption(noLearn);
             rootCommand.SetHandler(
                 (defaultTtlValue, logLevelValue, minimumTtlValue, noHostsValue, preferLearnedValue, useInoperableInterfacesValue, useUnsupportedInterfacesValue, ipValue) =>
                 {
+                    SetupLogging(LogEventLevel.Warning);
                     int defaultTtl = GetParameterValue(defaultTtlValue, "DEFAULT_TTL", EngineOptions.Default.DefaultTtl, 0, int.MaxValue);
                     ReadOnlyCollection<IPAddress> ip = GetParameterValue(ipValue, "IP", EngineOptions.Default.IPList);
                     LogEventLevel logLevel = GetParameterValue(logLevelValue, "LOG_LEVEL", LogEventLevel.Information);
                     int minimumTtl = GetParameterValue(minimumTtlValue, "MINIMUM_TTL", EngineOptions.Default.MinimumTtl, 0, int.MaxValue);
                     bool noHosts = GetParameterValue(noHostsValue, "NO_HOSTS", !EngineOptions.Default.LearnFromHosts);
-                    bool noLearn = GetParameterValue(noHostsValue, "NO_LEARN", !EngineOptions.Default.LearnFromResponses);
+                    bool noLearn = GetParameterValue(noLearnValue, "NO_LEARN", !EngineOptions.Default.LearnFromResponses);
                     bool preferLearned = GetParameterValue(preferLearnedValue, "PREFER_LEARNED", !EngineOptions.Default.OrderEternalFirst);
                     bool useInoperableInterfaces = GetParameterValue(useInoperableInterfacesValue, "USE_INOPERABLE_INTERFACES", EngineOptions.Default.UseInoperableInterfaces);
                     bool useUnsupportedInterfaces = GetParameterValue(useUnsupportedInterfacesValue, "USE_UNSUPPORTED_INTERFACES", EngineOptions.Default.UseUnsupportedInterfaces);

@@ -222,7 +222,7 @@ namespace LocoNS
         }
 
         private const string HEALTHCHECK_QUERY = "4CA1D9E0-A7F1-45AA-AA4E-8D2E5F20C937.local.";
-        private const string HEALTHCHECK_RESPONSE = "4CA1D9E0-A7F1-45AA-AA4E-8D2E5F20C938.local";
+        private const string HEALTHCHECK_RESPONSE = "4CA1D9E0-A7F1-45AA-AA4E-8D2E5F20C938.local.";
 
         #region Public methods
         public void Start()
@@ -279,6 +279,7 @@ namespace LocoNS
         public void Dispose()
         {
             Stop();
+            Storage.Dispose();
             CancellationTokenSource.Dispose();
         }
     }

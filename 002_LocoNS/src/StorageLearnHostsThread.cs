@@ -42,7 +42,7 @@ internal sealed class StorageLearnHostsThread : IDisposable
             }
             Log.Debug("Starting Hosts learning thread...");
 
-            if (RetrieveAllEntries(out ReadOnlyCollection<KeyValuePair<string, IPAddress>> entries))
+            if (RetrieveAllEntries(out ReadOnlyCollection<KeyValuePair<string, IPAddress>> entries) || entries == CacheContent)
             {
                 CurrentEntries.AddRange(entries);
                 foreach (KeyValuePair<string, IPAddress> item in CurrentEntries)
