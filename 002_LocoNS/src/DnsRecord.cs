@@ -21,7 +21,7 @@ namespace LocoNS
             return type switch
             {
                 DnsResourceType.A => new DnsARecord(bytes),
-                DnsResourceType.AAAA => new DnsARecord(bytes),
+                DnsResourceType.AAAA => new DnsAAAARecord(bytes),
                 _ => new DnsRecord(bytes),
             };
         }

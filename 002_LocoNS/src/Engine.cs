@@ -279,6 +279,10 @@ namespace LocoNS
         public void Dispose()
         {
             Stop();
+            foreach (var address in IPAddressToClientDict.Keys)
+            {
+                RemoveIPAddress(null, new IPAddressEventArgs(address));
+            }
             Storage.Dispose();
             CancellationTokenSource.Dispose();
         }

@@ -98,7 +98,7 @@ internal sealed partial class MDnsClient : IDisposable
                 }
                 else
                 {
-                    Socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(Address, IPAddress.Any));
+                    Socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.DropMembership, new MulticastOption(Address, IPAddress.Any));
                 }
             }
             else

@@ -195,7 +195,7 @@ public sealed class Storage : IDisposable
             {
                 foreach (StorageItem item in StorageByDomainName[domainName])
                 {
-                    result.AddRange(item);
+                    result.Add(item);
                 }
             }
         }

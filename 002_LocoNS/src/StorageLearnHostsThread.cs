@@ -96,7 +96,7 @@ internal sealed class StorageLearnHostsThread : IDisposable
             if (sw.ElapsedMilliseconds > 3000) // Every three seconds
             {
                 Stopwatch sw2 = Stopwatch.StartNew();
-                if (RetrieveAllEntries(out ReadOnlyCollection<KeyValuePair<string, IPAddress>> entries))
+                if (RetrieveAllEntries(out ReadOnlyCollection<KeyValuePair<string, IPAddress>> entries) || entries == CacheContent)
                 {
                     for (int i = CurrentEntries.Count - 1; i >= 0; i--)
                     {

@@ -11,13 +11,16 @@ public class EngineTests
     {
         string original = File.ReadAllText("/etc/hosts");
         using Engine engine = new();
+        Thread.Sleep(1000); // the second Engine re-reads the file at other moments
+        using Engine other = new();
         try
         {
             Assert.NotEmpty(Entries(engine, "nas.local."));
 
             File.WriteAllText("/etc/hosts", original.Replace("nas.local", "#") + "192.0.2.30 camera\n");
 
-            Assert.True(Mdns.Until(() => Entries(engine, "camera.local.").Length == 1 && Entries(engine, "nas.local.").Length == 0, 6000));
+            foreach (Engine e in new[] { engine, other })
+                Assert.True(Mdns.Until(() => Entries(e, "camera.local.").Length == 1 && Entries(e, "nas.local.").Length == 0, 6000));
         }
         finally
         {

@@ -33,6 +33,7 @@ public class RuleTests
         Assert.False(message.IsQuery);
         Assert.Equal(["tv.local. 192.0.2.50 120 True", "tv.local. fd00::50 60 False"],
             message.AnswerRecords.Select(a => $"{a.DomainName} {a.Data} {a.TimeToLive} {a.CacheFlush}"));
+        Assert.IsType<DnsAAAARecord>(message.AnswerRecords[1].Data);
     }
 
     [Fact]
