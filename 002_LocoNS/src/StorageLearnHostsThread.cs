@@ -42,7 +42,7 @@ internal sealed class StorageLearnHostsThread : IDisposable
             }
             Log.Debug("Starting Hosts learning thread...");
 
-            if (RetrieveAllEntries(out ReadOnlyCollection<KeyValuePair<string, IPAddress>> entries) || entries == CacheContent)
+            if (RetrieveAllEntries(out ReadOnlyCollection<KeyValuePair<string, IPAddress>> entries))
             {
                 CurrentEntries.AddRange(entries);
                 foreach (KeyValuePair<string, IPAddress> item in CurrentEntries)
@@ -96,7 +96,7 @@ internal sealed class StorageLearnHostsThread : IDisposable
             if (sw.ElapsedMilliseconds > 3000) // Every three seconds
             {
                 Stopwatch sw2 = Stopwatch.StartNew();
-                if (RetrieveAllEntries(out ReadOnlyCollection<KeyValuePair<string, IPAddress>> entries) || entries == CacheContent)
+                if (RetrieveAllEntries(out ReadOnlyCollection<KeyValuePair<string, IPAddress>> entries))
                 {
                     for (int i = CurrentEntries.Count - 1; i >= 0; i--)
                     {
@@ -153,7 +153,7 @@ internal sealed class StorageLearnHostsThread : IDisposable
             {
                 Log.Verbose("Hosts: Cache lookup took {Elapsed}", sw.Elapsed);
                 entries = CacheContent;
-                return false;
+                return true;
             }
 
             List<KeyValuePair<string, IPAddress>> result = [];
