@@ -1,5 +1,0 @@
-namespace LocoNS;
-
-partial class MDnsClient
-{
-}
