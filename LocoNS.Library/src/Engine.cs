@@ -173,8 +173,8 @@ namespace LocoNS
 
                 if (outRecords.Count > 0)
                 {
-                    var message2 = message.CreateAnswer(outRecords.AsReadOnly());
-                    e.Client.SendTo(message2.ToBytes(), e.Endpoint);
+                    var response = message.CreateAnswer(outRecords.AsReadOnly());
+                    e.Client.SendTo(response.ToBytes(), e.Endpoint);
                     Log.Verbose("Response sent in {Time}", sw.Elapsed);
 
                     foreach(var rec in outRecords)

@@ -56,24 +56,24 @@ public sealed partial record EngineOptions
         }
     }
 
-    private readonly bool _learnFromHost = true;
+    private readonly bool _learnFromHosts = true;
     /// <summary>
-    /// Gets a value indicating whether to learn from query answers.
+    /// Gets a value indicating whether to learn from the hosts file.
     /// </summary>
     public bool LearnFromHosts
     {
-        get => _learnFromHost;
-        init => _learnFromHost = value;
+        get => _learnFromHosts;
+        init => _learnFromHosts = value;
     }
 
-    private readonly bool _learnFromResponse = true;
+    private readonly bool _learnFromResponses = true;
     /// <summary>
     /// Gets a value indicating whether to learn from unsolicited response answers.
     /// </summary>
     public bool LearnFromResponses
     {
-        get => _learnFromResponse;
-        init => _learnFromResponse = value;
+        get => _learnFromResponses;
+        init => _learnFromResponses = value;
     }
 
     private readonly bool _orderEternalFirst = true;
@@ -86,14 +86,14 @@ public sealed partial record EngineOptions
         init => _orderEternalFirst = value;
     }
 
-    private readonly bool _useInopable;
+    private readonly bool _useInoperable;
     /// <summary>
     /// Gets a value indicating whether to use interfaces that are not up.
     /// </summary>
     public bool UseInoperableInterfaces
     {
-        get => _useInopable;
-        init => _useInopable = value;
+        get => _useInoperable;
+        init => _useInoperable = value;
     }
 
     private readonly bool _useUnsupported;

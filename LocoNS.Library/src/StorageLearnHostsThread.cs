@@ -95,7 +95,7 @@ internal sealed class StorageLearnHostsThread : IDisposable
 
             if (sw.ElapsedMilliseconds > 3000) // Every three seconds
             {
-                Stopwatch sw2 = Stopwatch.StartNew();
+                Stopwatch elapsedWatch = Stopwatch.StartNew();
                 if (RetrieveAllEntries(out ReadOnlyCollection<KeyValuePair<string, IPAddress>> entries))
                 {
                     for (int i = CurrentEntries.Count - 1; i >= 0; i--)
@@ -117,11 +117,11 @@ internal sealed class StorageLearnHostsThread : IDisposable
                             OnEntryAdded(receivedEntry.Key, receivedEntry.Value);
                         }
                     }
-                    Log.Verbose("Hosts: Adjustments took {Elapsed}", sw2.Elapsed);
+                    Log.Verbose("Hosts: Adjustments took {Elapsed}", elapsedWatch.Elapsed);
                 }
                 else
                 {
-                    Log.Verbose("Hosts: No adjustments took {Elapsed}", sw2.Elapsed);
+                    Log.Verbose("Hosts: No adjustments took {Elapsed}", elapsedWatch.Elapsed);
                 }
 
                 // Reset Stopwatch

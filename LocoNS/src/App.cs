@@ -173,22 +173,22 @@ namespace LocoNS
             rootCommand.Invoke(args);
         }
 
-        private static int GetParameterValue(int? commanLineValue, string environmentVariableName, int defaultValue, int minValue, int maxValue)
+        private static int GetParameterValue(int? commandLineValue, string environmentVariableName, int defaultValue, int minValue, int maxValue)
         {
-            if (commanLineValue != null)
+            if (commandLineValue != null)
             {
-                if (commanLineValue < minValue)
+                if (commandLineValue < minValue)
                 {
-                    Log.Warning("Cannot parse {Variable}='{Value}' (min={MinValue})", environmentVariableName, commanLineValue.Value, minValue);
+                    Log.Warning("Cannot parse {Variable}='{Value}' (min={MinValue})", environmentVariableName, commandLineValue.Value, minValue);
                     return minValue;
                 }
-                if (commanLineValue > maxValue)
+                if (commandLineValue > maxValue)
                 {
-                    Log.Warning<string, int, int>("Cannot parse {Variable}='{Value}' (max={MaxValue})", environmentVariableName, commanLineValue.Value, maxValue);
+                    Log.Warning<string, int, int>("Cannot parse {Variable}='{Value}' (max={MaxValue})", environmentVariableName, commandLineValue.Value, maxValue);
                     return maxValue;
                 }
 
-                return commanLineValue.Value;
+                return commandLineValue.Value;
             }
 
             string? variableValue = Environment.GetEnvironmentVariable(environmentVariableName)?.Trim();
@@ -214,13 +214,13 @@ namespace LocoNS
             return defaultValue;
         }
 
-        private static ReadOnlyCollection<IPAddress> GetParameterValue(string? commanLineValue, string environmentVariableName, ReadOnlyCollection<IPAddress> defaultValue)
+        private static ReadOnlyCollection<IPAddress> GetParameterValue(string? commandLineValue, string environmentVariableName, ReadOnlyCollection<IPAddress> defaultValue)
         {
             string? strValue = null;
 
-            if (!string.IsNullOrWhiteSpace(commanLineValue))
+            if (!string.IsNullOrWhiteSpace(commandLineValue))
             {
-                strValue = commanLineValue;
+                strValue = commandLineValue;
             }
             else
             {
@@ -267,16 +267,16 @@ namespace LocoNS
             return defaultValue;
         }
 
-        private static LogEventLevel GetParameterValue(string? commanLineValue, string environmentVariableName, LogEventLevel defaultValue)
+        private static LogEventLevel GetParameterValue(string? commandLineValue, string environmentVariableName, LogEventLevel defaultValue)
         {
-            if (commanLineValue != null)
+            if (commandLineValue != null)
             {
-                if (Enum.TryParse<LogEventLevel>(commanLineValue?.Trim(), true, out LogEventLevel tmpValue))
+                if (Enum.TryParse<LogEventLevel>(commandLineValue?.Trim(), true, out LogEventLevel tmpValue))
                 {
                     return tmpValue;
                 }
 
-                Log.Warning("Cannot parse {Variable}='{Value}'", environmentVariableName, commanLineValue);
+                Log.Warning("Cannot parse {Variable}='{Value}'", environmentVariableName, commandLineValue);
             }
 
             string? variableValue = Environment.GetEnvironmentVariable(environmentVariableName)?.Trim();
@@ -292,10 +292,10 @@ namespace LocoNS
             return defaultValue;
         }
 
-        private static bool GetParameterValue(bool? commanLineValue, string environmentVariableName, bool defaultValue)
+        private static bool GetParameterValue(bool? commandLineValue, string environmentVariableName, bool defaultValue)
         {
-            if (commanLineValue.HasValue)
-                return commanLineValue.Value;
+            if (commandLineValue.HasValue)
+                return commandLineValue.Value;
 
             string? variableValue = Environment.GetEnvironmentVariable(environmentVariableName)?.Trim();
             if (!string.IsNullOrWhiteSpace(variableValue))
