@@ -25,7 +25,7 @@ internal sealed partial class MDnsClient : IDisposable
 
         Socket = new Socket(address.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
         Socket.SetSocketOption(SocketOptionLevel.Socket,
-            SocketOptionName.IpTimeToLive, true);
+            SocketOptionName.ReuseAddress, true);
         Serilog.Log.Verbose("{0} Created", this);
     }
     #endregion
