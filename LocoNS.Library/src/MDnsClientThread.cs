@@ -86,9 +86,7 @@ internal sealed class MDnsClientThread : IDisposable
         while (!cancellationToken.IsCancellationRequested)
         {
             byte[] buffer = new byte[65536];
-            IPEndPoint anyEndPoint = new(Client.IsIPv6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
-
-            EndPoint endpoint = anyEndPoint;
+            EndPoint endpoint = new IPEndPoint(Client.IsIPv6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
 
             int packetIndex = 0;
             while (!cancellationToken.IsCancellationRequested)

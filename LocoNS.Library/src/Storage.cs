@@ -14,7 +14,7 @@ public sealed class Storage : IDisposable
     private readonly Lock RootLock = new();
     private readonly Dictionary<string, List<StorageItem>> StorageByDomainName = new(StringComparer.OrdinalIgnoreCase);
     private readonly System.Timers.Timer Timer;
-    private readonly StorageLearnHostsThread LearnHostsThread;
+    private readonly StorageLearnHostsThread? LearnHostsThread;
 
     internal Storage(EngineOptions options)
     {

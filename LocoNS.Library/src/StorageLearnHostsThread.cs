@@ -182,8 +182,7 @@ internal sealed class StorageLearnHostsThread : IDisposable
 
                     for (int i = 1; i < parts.Length; i++)
                     {
-                        string item = parts[i];
-                        item = item.TrimEnd('.');
+                        string item = parts[i].TrimEnd('.');
                         if (item.EndsWith(".local", StringComparison.OrdinalIgnoreCase) || !item.Contains('.', StringComparison.Ordinal))
                         {
                             if (!item.EndsWith(".local", StringComparison.OrdinalIgnoreCase))

@@ -184,7 +184,7 @@ namespace LocoNS
                 }
                 if (commandLineValue > maxValue)
                 {
-                    Log.Warning<string, int, int>("Cannot parse {Variable}='{Value}' (max={MaxValue})", environmentVariableName, commandLineValue.Value, maxValue);
+                    Log.Warning("Cannot parse {Variable}='{Value}' (max={MaxValue})", environmentVariableName, commandLineValue.Value, maxValue);
                     return maxValue;
                 }
 
